@@ -1,0 +1,227 @@
+using System;
+using System.Collections.Specialized;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Web;
+
+namespace Library
+{
+    public class satinPost
+    {
+        public static string URL = "http://ticket.vendor.example/portal/service.php";
+        public static string file_URL = "http://ticket.vendor.example/portal/file_upload.php";
+        public delegate void WriteLogDelegate(string Message);
+        private NameValueCollection nvc;
+
+        public satinPost()
+        {
+            nvc = System.Web.HttpUtility.ParseQueryString(string.Empty);
+        }
+        public void add(string name, string value)
+        {
+            nvc.Add(name, value) ;
+        }
+        public int postfile(string Filename, string folder, bool debug = false)
+        {
+            var client = new WebClient();
+            try
+            {
+                var responseArray = client.UploadFile(file_URL + "?site="+ Uri.EscapeDataString(folder), Filename);
+                var result = Encoding.Default.GetString(responseArray);
+                return 0;
+            }
+            catch (System.Net.WebException e)
+            {
+                var httpResponse = (HttpWebResponse)e.Response;
+                if (httpResponse == null) return -1;
+                Stream objStream = httpResponse.GetResponseStream();
+                StreamReader objReader = new StreamReader(objStream, Encoding.GetEncoding("utf-8"));
+                string sLine = "";
+                sLine = objReader.ReadToEnd();
+                return -1;
+            }
+            
+        }
+
+        public int print()
+        {
+            StreamWriter fs = new StreamWriter(File.Open("c:\\satin\\sql\\" + nvc["record_type"] + ".sql", FileMode.Create));
+            fs.WriteLine("DROP TABLE IF EXISTS `" + nvc["record_type"] + "`;");
+            fs.WriteLine("CREATE TABLE IF NOT EXISTS  `" + nvc["record_type"] + "`(");
+            fs.WriteLine("`id` int(11) NOT NULL AUTO_INCREMENT,");
+            foreach (string var in nvc.AllKeys)
+            {
+                if (var != "record_type" && var != "action") fs.WriteLine("`" + var + "` varchar(32) NOT NULL,");
+                
+            }           
+            fs.WriteLine("`changed` timestamp NOT NULL DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP,");
+            fs.WriteLine("PRIMARY KEY (`id`)");
+            fs.WriteLine(") ENGINE=InnoDB  DEFAULT CHARSET=latin1 AUTO_INCREMENT=219 ;");
+
+            fs.WriteLine("/*****/");
+            fs.Write("INSERT INTO  `" + nvc["record_type"] + "`(");
+            foreach (string var in nvc.AllKeys)
+            {
+                if(var != "record_type" && var != "action") fs.Write("`" + var + "`,");
+            }
+            fs.WriteLine(") ");
+            fs.Write("VALUES (\"");
+            foreach (string var in nvc.AllKeys)
+            {
+                if (var != "record_type" && var != "action") fs.Write("'\".$_POST[\" " + var + "\"].\"',");
+            }
+            fs.WriteLine("\");");
+            fs.WriteLine("/*****/");
+
+
+            fs.WriteLine("\"CREATE TABLE IF NOT EXISTS " + nvc["record_type"] + "(_id integer primary key autoincrement,\"");
+            fs.WriteLine("+ \"id integer NULL, \"");
+            foreach (string var in nvc.AllKeys)
+            {
+                if (var != "record_type" && var != "action") fs.WriteLine("   + \"" + var + " text NULL, \"");
+            }
+            fs.WriteLine("+ \"changed text NULL) \";");
+
+            fs.WriteLine("/*****/");
+            foreach (string var in nvc.AllKeys)
+            {
+                if (var != "record_type" && var != "action") fs.WriteLine("   public String " + var + ";");
+            }
+            fs.WriteLine("/*****/");
+            foreach (string var in nvc.AllKeys)
+            {
+                if (var != "record_type" && var != "action") fs.WriteLine("   String "+var+",");
+            }
+            fs.WriteLine("/*****/");
+            foreach (string var in nvc.AllKeys)
+            {
+                if (var != "record_type" && var != "action") fs.WriteLine("   this." + var + " = " + var + ";");
+            }
+            fs.WriteLine("/*****/");
+            foreach (string var in nvc.AllKeys)
+            {
+                if (var != "record_type" && var != "action") fs.WriteLine("   this."+var+" = "+ var + ";");
+            }
+            fs.WriteLine("/*****/");
+            foreach (string var in nvc.AllKeys)
+            {
+                if (var != "record_type" && var != "action") fs.WriteLine("c.getString(c.getColumnIndex(\"" + var + "\")),");
+            }
+            fs.WriteLine("/*****/");
+            foreach (string var in nvc.AllKeys)
+            {
+                fs.WriteLine("<TableRow>");
+                fs.WriteLine("<TextView");
+                fs.WriteLine("    android:padding=\"3dip\"");
+                fs.WriteLine("   android:text=\""+var.Replace("_"," ") + "\"");
+                fs.WriteLine("    android:textColor=\"@drawable/green\"");
+                fs.WriteLine("    android:textStyle=\"bold\" />");
+                fs.WriteLine("<TextView");
+                fs.WriteLine("    android:id=\"@+id/"+nvc["record_type"] + "_"+var+"\"");
+                fs.WriteLine("    android:gravity=\"right\"");
+                fs.WriteLine("    android:padding=\"3dip\"");
+                fs.WriteLine("    android:text=\" \"");
+                fs.WriteLine("    android:textColor=\"@drawable/black\" />");
+                fs.WriteLine("</TableRow>");
+            }
+            fs.WriteLine("/*****/");
+            foreach (string var in nvc.AllKeys)
+            {
+                fs.WriteLine("((TextView)rootView.findViewById(R.id."+ nvc["record_type"] + "_"+var+ ")).setText(mItem." + var + ");");
+            }
+
+            fs.Close();
+            return 0;
+        }
+        public int post(WriteLogDelegate wl, bool debug = false)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(URL);
+            var proxy = request.Proxy;
+            if (proxy != null)
+            {
+                var proxyURI = proxy.GetProxy(request.RequestUri).ToString();
+                request.UseDefaultCredentials = true;
+                try
+                {
+                    request.Proxy = new WebProxy(proxyURI, false) { Credentials = CredentialCache.DefaultCredentials };
+                }
+
+                catch
+                {
+                    // Maybe we lost our connection and had a cached proxy url?
+                    // Reset the request back to a vanilla state.
+                    request = (HttpWebRequest)WebRequest.Create(URL);
+                }
+            }
+            var myUsername = "USERNAME_PLACEHOLDER";
+            var myPassword = "PASSWORD_PLACEHOLDER";
+            request.Credentials = new NetworkCredential(myUsername, myPassword);
+            request.PreAuthenticate = true;
+            var svcCredentials = System.Convert.ToBase64String(
+    System.Text.Encoding.UTF8.GetBytes(myUsername + ":" + myPassword));
+            request.Headers.Add("Authorization", "Basic " + svcCredentials);
+            request.Method = "POST";
+            request.ContentType = "application/x-www-form-urlencoded";
+
+            Stream stream = null;
+            try
+            {
+                stream = request.GetRequestStream();
+            }
+            catch (Exception e)
+            {
+                wl("Problem accessing website " + e.Message);
+                return 404;
+            }
+            var data = Encoding.UTF8.GetBytes(nvc.ToString());
+            stream.Write(data, 0, data.Length);
+            stream.Close();
+
+            HttpWebResponse httpResponse = null;
+
+            try
+            {
+                httpResponse = (HttpWebResponse)request.GetResponse();
+            }
+            catch (System.Net.WebException e)
+            {
+                httpResponse = (HttpWebResponse)e.Response;
+                if (httpResponse == null)
+                {
+                    return 500;
+                }
+                Stream objStream = httpResponse.GetResponseStream();
+                StreamReader objReader = new StreamReader(objStream, Encoding.GetEncoding("utf-8"));
+                string sLine = "";
+                sLine = objReader.ReadToEnd();
+                 return (int)httpResponse.StatusCode;
+            }
+            catch (Exception)
+            {
+                return 500;
+            }
+
+            Stream statusStream = httpResponse.GetResponseStream();
+            StreamReader statusObjReader = new StreamReader(statusStream, Encoding.GetEncoding("utf-8"));
+            string tmp = "";
+            tmp = statusObjReader.ReadToEnd();
+            string[] vals = tmp.Split('|');
+            int status = 0;
+            if (!int.TryParse(vals[0], out status))
+            {
+                wl("Failed:" + tmp);
+                return 500;
+            }
+            if (status != 0)
+            {
+                wl("Failed:" + vals[1]);
+            }
+            return status;
+
+
+        }
+    }
+
+
+}
