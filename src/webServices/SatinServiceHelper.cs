@@ -417,7 +417,7 @@ namespace webServices
         public static string getExecutablePath()
         {
             string exe = System.Reflection.Assembly.GetExecutingAssembly().Location;
-            int idx = exe.LastIndexOf('\\');
+            int idx = exe.LastIndexOf(Path.DirectorySeparatorChar);
             return exe.Substring(0, idx);
         }
         public static string[] getCredentials()
@@ -463,7 +463,7 @@ namespace webServices
                 dsCurrent.ReadXml(filepath + cm_config);
                 DataTable dtCurrent = dsCurrent.Tables["Settings"];
 
-                dsCurrent.ReadXml(filepath + "stash\\" + cm_config);
+                dsCurrent.ReadXml(filepath + Path.Combine("stash", cm_config));
                 DataTable dtStash = dsCurrent.Tables["Settings"];
                 DataView dvCurrent = new DataView(dtCurrent);
                 DataView dvStash = new DataView(dtStash);
@@ -497,7 +497,7 @@ namespace webServices
         public static void setConfigValue(string Field, string Value)
         {
             setConfigValue(Field, Value, cm_config);
-            setConfigValue(Field, Value, "stash\\" + cm_config);
+            setConfigValue(Field, Value, Path.Combine("stash", cm_config));
         }
 
         public static void setConfigValue(string Field, string Value, string Config)
