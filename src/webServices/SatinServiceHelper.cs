@@ -302,6 +302,11 @@ namespace webServices
                     var post = new Library.satinPost();
                     string SMSLogDate = getConfigValue("LastError");
                     DateTime LogDate = DateTime.Now;
+                    if (!DateTime.TryParse(SMSLogDate, out LogDate))
+                    {
+                        rightnow = System.DateTime.Now;
+                        LogDate = rightnow.AddDays(-2);
+                    }
                     try
                     {
                         var site = new Hashtable();
@@ -341,11 +346,6 @@ namespace webServices
                     file3.Close();
 
 
-                    if (!DateTime.TryParse(SMSLogDate, out LogDate))
-                    {
-                        rightnow = System.DateTime.Now;
-                        LogDate = rightnow.AddDays(-2);
-                    }
                     rightnow = System.DateTime.Now;
                     rightnow = rightnow.AddHours(-1);
                     if (rightnow.CompareTo(LogDate) > 0)

@@ -1,9 +1,6 @@
 using System;
 using System.IO;
-using Xunit;
 using webServices;
-
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace webServices.Tests
 {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Xml;
@@ -59,6 +60,18 @@ namespace webServices.Tests
                 Assert.True(SatinServiceHelper.XMLgetValue(doc, "//settings[fieldname='getpw']/fieldvalue", sw, "pw", null, true));
                 Assert.Equal("pw=s3cret", sw.ToString().Trim());
             }
+        }
+
+        [Fact]
+        public void CmIniSettingsComeAsTheyAreButACodedPasswordThroughDecode()
+        {
+            SatinServiceHelper.CmIniSections = new List<Dictionary<string, string>>
+            {
+                new Dictionary<string, string> { { "getid", "hotel" }, { "getpw", "[tfdsfu" }, { "pw", "plain" } }
+            };
+
+            Assert.Equal(new[] { "hotel", "secret" }, SatinServiceHelper.getCredentials());
+            Assert.Equal("plain", SatinServiceHelper.getConfigValue("pw"));
         }
 
         [Fact]
