@@ -39,6 +39,7 @@ namespace Library
                 StreamReader objReader = new StreamReader(objStream, Encoding.GetEncoding("utf-8"));
                 string sLine = "";
                 sLine = objReader.ReadToEnd();
+                objReader.Close();
                 return -1;
             }
             
@@ -111,6 +112,7 @@ namespace Library
             fs.WriteLine("/*****/");
             foreach (string var in nvc.AllKeys)
             {
+                if (var == "record_type" || var == "action") continue;
                 fs.WriteLine("<TableRow>");
                 fs.WriteLine("<TextView");
                 fs.WriteLine("    android:padding=\"3dip\"");
@@ -128,7 +130,7 @@ namespace Library
             fs.WriteLine("/*****/");
             foreach (string var in nvc.AllKeys)
             {
-                fs.WriteLine("((TextView)rootView.findViewById(R.id."+ nvc["record_type"] + "_"+var+ ")).setText(mItem." + var + ");");
+                if (var != "record_type" && var != "action") fs.WriteLine("((TextView)rootView.findViewById(R.id."+ nvc["record_type"] + "_"+var+ ")).setText(mItem." + var + ");");
             }
 
             fs.Close();
@@ -195,6 +197,7 @@ namespace Library
                 StreamReader objReader = new StreamReader(objStream, Encoding.GetEncoding("utf-8"));
                 string sLine = "";
                 sLine = objReader.ReadToEnd();
+                objReader.Close();
                  return (int)httpResponse.StatusCode;
             }
             catch (Exception)
@@ -206,6 +209,7 @@ namespace Library
             StreamReader statusObjReader = new StreamReader(statusStream, Encoding.GetEncoding("utf-8"));
             string tmp = "";
             tmp = statusObjReader.ReadToEnd();
+            statusObjReader.Close();
             string[] vals = tmp.Split('|');
             int status = 0;
             if (!int.TryParse(vals[0], out status))
@@ -215,7 +219,7 @@ namespace Library
             }
             if (status != 0)
             {
-                wl("Failed:" + vals[1]);
+                wl("Failed:" + (vals.Length > 1 ? vals[1] : tmp));
             }
             return status;
 

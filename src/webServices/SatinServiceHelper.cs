@@ -463,8 +463,8 @@ namespace webServices
                 dsCurrent.ReadXml(filepath + cm_config);
                 DataTable dtCurrent = dsCurrent.Tables["Settings"];
 
-                dsCurrent.ReadXml(filepath + Path.Combine("stash", cm_config));
-                DataTable dtStash = dsCurrent.Tables["Settings"];
+                dsStash.ReadXml(filepath + Path.Combine("stash", cm_config));
+                DataTable dtStash = dsStash.Tables["Settings"];
                 DataView dvCurrent = new DataView(dtCurrent);
                 DataView dvStash = new DataView(dtStash);
 
@@ -481,7 +481,7 @@ namespace webServices
                 {
                     irow = dvStash.Find(values);
                     if (irow != -1)
-                        value = dvCurrent[irow]["FieldValue"].ToString();
+                        value = dvStash[irow]["FieldValue"].ToString();
                     else
                         value = "***";
                 }

@@ -62,8 +62,9 @@ namespace webServices.Tests
 
             Assert.Equal(0, post.post(messages.Add));
             Assert.Equal(1, bad.post(messages.Add));
+            Assert.Equal(0, post.post(messages.Add));
 
-            Assert.Equal("action=booking&room=101\n", File.ReadAllText(data + "booking.txt"));
+            Assert.Equal("action=booking&room=101\naction=booking&room=101\n", File.ReadAllText(data + "booking.txt"));
             Assert.Equal(new[] { "Failed:no action" }, messages);
         }
 
