@@ -27,8 +27,7 @@ namespace Library
             var client = new WebClient();
             try
             {
-                var responseArray = client.UploadFile(file_URL + "?site="+ Uri.EscapeDataString(folder), Filename);
-                var result = Encoding.Default.GetString(responseArray);
+                client.UploadFile(file_URL + "?site="+ Uri.EscapeDataString(folder), Filename);
                 return 0;
             }
             catch (System.Net.WebException e)
@@ -37,8 +36,7 @@ namespace Library
                 if (httpResponse == null) return -1;
                 Stream objStream = httpResponse.GetResponseStream();
                 StreamReader objReader = new StreamReader(objStream, Encoding.GetEncoding("utf-8"));
-                string sLine = "";
-                sLine = objReader.ReadToEnd();
+                objReader.ReadToEnd();
                 objReader.Close();
                 return -1;
             }
@@ -195,8 +193,7 @@ namespace Library
                 }
                 Stream objStream = httpResponse.GetResponseStream();
                 StreamReader objReader = new StreamReader(objStream, Encoding.GetEncoding("utf-8"));
-                string sLine = "";
-                sLine = objReader.ReadToEnd();
+                objReader.ReadToEnd();
                 objReader.Close();
                  return (int)httpResponse.StatusCode;
             }
@@ -207,8 +204,7 @@ namespace Library
 
             Stream statusStream = httpResponse.GetResponseStream();
             StreamReader statusObjReader = new StreamReader(statusStream, Encoding.GetEncoding("utf-8"));
-            string tmp = "";
-            tmp = statusObjReader.ReadToEnd();
+            string tmp = statusObjReader.ReadToEnd();
             statusObjReader.Close();
             string[] vals = tmp.Split('|');
             int status = 0;

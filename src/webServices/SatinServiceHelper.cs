@@ -52,7 +52,6 @@ namespace webServices
                     string tmp = filename;
                     if (filename.EndsWith("exe")) tmp = filename.Replace("exe", "txt");
                     client.DownloadFile("http://" + thisHost + "/services/download.php?download_file=" + tmp, filename);
-                    FileInfo fi = new FileInfo(filename);
                     return true;
             }
                 var version = FileVersionInfo.GetVersionInfo(filename).FileVersion;
@@ -62,7 +61,7 @@ namespace webServices
                 return false;
             }
         }
-            catch (Exception e)
+            catch (Exception)
             {
                 return false;
             }
@@ -423,7 +422,6 @@ namespace webServices
         public static string[] getCredentials()
         {
             var value = new string[2];
-            DataSet ds = new DataSet();
             value[0] = getConfigValue("getid");
             value[1] = getConfigValue("getpw");
             return value;
@@ -584,7 +582,7 @@ namespace webServices
 
                 ds.Dispose();
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 WriteLog("Corrupt config file deleting " + filepath + Config);
                 File.Delete(filepath + Config);
@@ -813,7 +811,7 @@ namespace webServices
             processInfo.WorkingDirectory = getExecutablePath();
             try
             {
-                var process = Process.Start(processInfo);
+                Process.Start(processInfo);
             }
             catch
             {
