@@ -49,9 +49,9 @@ namespace Library
             fs.WriteLine("DROP TABLE IF EXISTS `" + nvc["record_type"] + "`;");
             fs.WriteLine("CREATE TABLE IF NOT EXISTS  `" + nvc["record_type"] + "`(");
             fs.WriteLine("`id` int(11) NOT NULL AUTO_INCREMENT,");
-            foreach (string var in nvc.AllKeys)
+            foreach (string field in nvc.AllKeys)
             {
-                if (var != "record_type" && var != "action") fs.WriteLine("`" + var + "` varchar(32) NOT NULL,");
+                if (field != "record_type" && field != "action") fs.WriteLine("`" + field + "` varchar(32) NOT NULL,");
                 
             }           
             fs.WriteLine("`changed` timestamp NOT NULL DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP,");
@@ -60,15 +60,15 @@ namespace Library
 
             fs.WriteLine("/*****/");
             fs.Write("INSERT INTO  `" + nvc["record_type"] + "`(");
-            foreach (string var in nvc.AllKeys)
+            foreach (string field in nvc.AllKeys)
             {
-                if(var != "record_type" && var != "action") fs.Write("`" + var + "`,");
+                if(field != "record_type" && field != "action") fs.Write("`" + field + "`,");
             }
             fs.WriteLine(") ");
             fs.Write("VALUES (\"");
-            foreach (string var in nvc.AllKeys)
+            foreach (string field in nvc.AllKeys)
             {
-                if (var != "record_type" && var != "action") fs.Write("'\".$_POST[\" " + var + "\"].\"',");
+                if (field != "record_type" && field != "action") fs.Write("'\".$_POST[\" " + field + "\"].\"',");
             }
             fs.WriteLine("\");");
             fs.WriteLine("/*****/");
@@ -76,49 +76,49 @@ namespace Library
 
             fs.WriteLine("\"CREATE TABLE IF NOT EXISTS " + nvc["record_type"] + "(_id integer primary key autoincrement,\"");
             fs.WriteLine("+ \"id integer NULL, \"");
-            foreach (string var in nvc.AllKeys)
+            foreach (string field in nvc.AllKeys)
             {
-                if (var != "record_type" && var != "action") fs.WriteLine("   + \"" + var + " text NULL, \"");
+                if (field != "record_type" && field != "action") fs.WriteLine("   + \"" + field + " text NULL, \"");
             }
             fs.WriteLine("+ \"changed text NULL) \";");
 
             fs.WriteLine("/*****/");
-            foreach (string var in nvc.AllKeys)
+            foreach (string field in nvc.AllKeys)
             {
-                if (var != "record_type" && var != "action") fs.WriteLine("   public String " + var + ";");
+                if (field != "record_type" && field != "action") fs.WriteLine("   public String " + field + ";");
             }
             fs.WriteLine("/*****/");
-            foreach (string var in nvc.AllKeys)
+            foreach (string field in nvc.AllKeys)
             {
-                if (var != "record_type" && var != "action") fs.WriteLine("   String "+var+",");
+                if (field != "record_type" && field != "action") fs.WriteLine("   String "+field+",");
             }
             fs.WriteLine("/*****/");
-            foreach (string var in nvc.AllKeys)
+            foreach (string field in nvc.AllKeys)
             {
-                if (var != "record_type" && var != "action") fs.WriteLine("   this." + var + " = " + var + ";");
+                if (field != "record_type" && field != "action") fs.WriteLine("   this." + field + " = " + field + ";");
             }
             fs.WriteLine("/*****/");
-            foreach (string var in nvc.AllKeys)
+            foreach (string field in nvc.AllKeys)
             {
-                if (var != "record_type" && var != "action") fs.WriteLine("   this."+var+" = "+ var + ";");
+                if (field != "record_type" && field != "action") fs.WriteLine("   this."+field+" = "+ field + ";");
             }
             fs.WriteLine("/*****/");
-            foreach (string var in nvc.AllKeys)
+            foreach (string field in nvc.AllKeys)
             {
-                if (var != "record_type" && var != "action") fs.WriteLine("c.getString(c.getColumnIndex(\"" + var + "\")),");
+                if (field != "record_type" && field != "action") fs.WriteLine("c.getString(c.getColumnIndex(\"" + field + "\")),");
             }
             fs.WriteLine("/*****/");
-            foreach (string var in nvc.AllKeys)
+            foreach (string field in nvc.AllKeys)
             {
-                if (var == "record_type" || var == "action") continue;
+                if (field == "record_type" || field == "action") continue;
                 fs.WriteLine("<TableRow>");
                 fs.WriteLine("<TextView");
                 fs.WriteLine("    android:padding=\"3dip\"");
-                fs.WriteLine("   android:text=\""+var.Replace("_"," ") + "\"");
+                fs.WriteLine("   android:text=\""+field.Replace("_"," ") + "\"");
                 fs.WriteLine("    android:textColor=\"@drawable/green\"");
                 fs.WriteLine("    android:textStyle=\"bold\" />");
                 fs.WriteLine("<TextView");
-                fs.WriteLine("    android:id=\"@+id/"+nvc["record_type"] + "_"+var+"\"");
+                fs.WriteLine("    android:id=\"@+id/"+nvc["record_type"] + "_"+field+"\"");
                 fs.WriteLine("    android:gravity=\"right\"");
                 fs.WriteLine("    android:padding=\"3dip\"");
                 fs.WriteLine("    android:text=\" \"");
@@ -126,9 +126,9 @@ namespace Library
                 fs.WriteLine("</TableRow>");
             }
             fs.WriteLine("/*****/");
-            foreach (string var in nvc.AllKeys)
+            foreach (string field in nvc.AllKeys)
             {
-                if (var != "record_type" && var != "action") fs.WriteLine("((TextView)rootView.findViewById(R.id."+ nvc["record_type"] + "_"+var+ ")).setText(mItem." + var + ");");
+                if (field != "record_type" && field != "action") fs.WriteLine("((TextView)rootView.findViewById(R.id."+ nvc["record_type"] + "_"+field+ ")).setText(mItem." + field + ");");
             }
 
             fs.Close();

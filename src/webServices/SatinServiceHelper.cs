@@ -299,9 +299,9 @@ namespace webServices
                 if (ErrorLevel < 0)
                 {
                     var post = new Library.satinPost();
-                    string SMSLogDate = getConfigValue("LastError");
+                    string LastErrorDate = getConfigValue("LastError");
                     DateTime LogDate = DateTime.Now;
-                    if (!DateTime.TryParse(SMSLogDate, out LogDate))
+                    if (!DateTime.TryParse(LastErrorDate, out LogDate))
                     {
                         rightnow = System.DateTime.Now;
                         LogDate = rightnow.AddDays(-2);
